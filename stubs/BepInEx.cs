@@ -53,7 +53,6 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        static readonly ManualLogSource log = new ManualLogSource("BepInEx");
         internal static string root = AppContext.BaseDirectory;
 
         // Each plug-in class becomes a component of one manager object kept across scene loads.
@@ -64,11 +63,7 @@ namespace BepInEx.Bootstrap
             UnityEngine.Object.DontDestroyOnLoad(manager);
             foreach (var file in Directory.GetFiles(Path.Combine(root, "BepInEx", "plugins"), "*.dll", SearchOption.AllDirectories))
                 foreach (var type in Assembly.LoadFrom(file).GetTypes().Where(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.GetCustomAttribute<BepInPlugin>() != null))
-                {
-                    var metadata = type.GetCustomAttribute<BepInPlugin>();
-                    log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
                     manager.AddComponent(type);
-                }
         }
     }
 }
