@@ -10,7 +10,8 @@ public class GameTests
     const string StartRun = "host 0\nrun_scene_override telaviv_city\npregame_start_run\n";
     const string ModEntry = @"com\.evtetor\.telavivstage;0\.4\.0;[0-9A-F]{128};";
 
-    static string Config(string game) => File.ReadAllText(Path.Combine(game, "BepInEx", "config", "com.evtetor.telavivstage.cfg"));
+    static string ConfigPath(string game) => Path.Combine(game, "BepInEx", "config", "com.evtetor.telavivstage.cfg");
+    static string Config(string game) => File.ReadAllText(ConfigPath(game));
 
     [Fact]
     public void Start_writes_the_config_and_the_network_mod_entry()
@@ -26,8 +27,8 @@ public class GameTests
     {
         var (log, game) = Game.Run("host 0\n", prepare: folder =>
         {
-            Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "com.evtetor.telavivstage.cfg"), "[Rotation]\nStageOrder = 9\nSelectionWeight = 20\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath(folder)));
+            File.WriteAllText(ConfigPath(folder), "[Rotation]\nStageOrder = 9\nSelectionWeight = 20\n");
         });
         Assert.Matches(ModEntry + "4;True;True", log);
         Assert.Contains("SelectionWeight = 10", Config(game));
