@@ -22,13 +22,11 @@ namespace R2API
         // The stage joins its slot's group before and after looping as asked, and leads on to the next slot.
         public static void RegisterSceneDefToNormalProgression(SceneDef sceneDef, float stageWeight = 1, bool preLoop = true, bool postLoop = true)
         {
-            if (preLoop) Group(sceneDef.stageOrder, false).Add(sceneDef, stageWeight);
-            if (postLoop) Group(sceneDef.stageOrder, true).Add(sceneDef, stageWeight);
-            sceneDef.destinationsGroup = Group(sceneDef.stageOrder + 1, false);
+            if (preLoop) AssetCatalog.StageGroup(sceneDef.stageOrder, false).Add(sceneDef, stageWeight);
+            if (postLoop) AssetCatalog.StageGroup(sceneDef.stageOrder, true).Add(sceneDef, stageWeight);
+            sceneDef.destinationsGroup = AssetCatalog.StageGroup(sceneDef.stageOrder + 1, false);
         }
 
         public static Material MakeBazaarSeerMaterial(Texture2D texture) => new Material { mainTexture = texture };
-
-        static SceneCollection Group(int slot, bool looped) => Addressables.LoadAssetAsync<SceneCollection>(AssetCatalog.StageGroupKey(slot, looped)).WaitForCompletion();
     }
 }

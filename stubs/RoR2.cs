@@ -24,6 +24,7 @@ namespace RoR2
         internal static readonly Dictionary<string, Object> assets = Build();
 
         internal static string StageGroupKey(int slot, bool looped) => $"RoR2/Base/SceneGroups/{(looped ? "loopSgStage" : "sgStage")}{slot}.asset";
+        internal static SceneCollection StageGroup(int slot, bool looped) => Addressables.LoadAssetAsync<SceneCollection>(StageGroupKey(slot, looped)).WaitForCompletion();
 
         static Dictionary<string, Object> Build()
         {
@@ -160,7 +161,7 @@ namespace RoR2
 
         IEnumerator Start()
         {
-            nextStageScene = PickNextStage(Addressables.LoadAssetAsync<SceneCollection>(AssetCatalog.StageGroupKey(1, false)).WaitForCompletion());
+            nextStageScene = PickNextStage(AssetCatalog.StageGroup(1, false));
             onRunStartGlobal?.Invoke(this);
             var sceneDef = nextStageScene;
             SceneManager.LoadScene(sceneDef.cachedName);

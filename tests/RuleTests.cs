@@ -6,7 +6,6 @@ using RoR2;
 using RoR2.ContentManagement;
 using TelAvivStage;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -16,8 +15,6 @@ public class RuleTests
 {
     static TelAvivContent Content(int order = 2, float weight = 1, bool postLoop = true)
         => new TelAvivContent(Game.Plugin(Game.Folder), new ManualLogSource("Tel Aviv"), order, weight, true, postLoop);
-
-    static SceneCollection Group(int slot, bool looped) => Addressables.LoadAssetAsync<SceneCollection>(AssetCatalog.StageGroupKey(slot, looped)).WaitForCompletion();
 
     static string Capture(Action action)
     {
@@ -36,8 +33,8 @@ public class RuleTests
     {
         var content = Content(order, weight, postLoop);
         Assert.True(ContentManager.LoadPack(content));
-        Assert.Equal(weight, Group(order, false).sceneEntries.Single(e => e.sceneDef == content.Definition).weight);
-        Assert.Equal(postLoop ? new[] { weight } : new float[0], Group(order, true).sceneEntries.Where(e => e.sceneDef == content.Definition).Select(e => e.weight));
+        Assert.Equal(weight, AssetCatalog.StageGroup(order, false).sceneEntries.Single(e => e.sceneDef == content.Definition).weight);
+        Assert.Equal(postLoop ? new[] { weight } : new float[0], AssetCatalog.StageGroup(order, true).sceneEntries.Where(e => e.sceneDef == content.Definition).Select(e => e.weight));
     }
 
     [Fact]
