@@ -47,14 +47,14 @@ namespace TelAvivStage
 
             var director = Child(root, "Director");
             director.AddComponent<DirectorCore>();
-            var scene2 = director.AddComponent<SceneDirector>();
+            var sceneDirector = director.AddComponent<SceneDirector>();
             // Stays disabled until TelAvivDirectorActivation sees a ready Stage.
-            scene2.enabled = false;
-            scene2.teleporterSpawnCard = content.TeleporterCard;
-            scene2.lumerianEgg = new DirectorCard { spawnCard = content.LemurianEgg, selectionWeight = 1 };
-            scene2.expRewardCoefficient = .2f;
-            scene2.eliteBias = 1;
-            scene2.spawnDistanceMultiplier = 1;
+            sceneDirector.enabled = false;
+            sceneDirector.teleporterSpawnCard = content.TeleporterCard;
+            sceneDirector.lumerianEgg = new DirectorCard { spawnCard = content.LemurianEgg, selectionWeight = 1 };
+            sceneDirector.expRewardCoefficient = .2f;
+            sceneDirector.eliteBias = 1;
+            sceneDirector.spawnDistanceMultiplier = 1;
             // Fast waves reroll every 2.3 to 4.3 seconds and slow waves every 22 to 30. The
             // 10-second threshold in ConfigureCombatDirector picks each name.
             ConfigureCombatDirector(director.AddComponent<CombatDirector>(), 2.3f, 4.3f);
@@ -110,7 +110,7 @@ namespace TelAvivStage
             monitor.enabled = false;
             var activation = root.AddComponent<TelAvivDirectorActivation>();
             activation.Log = log;
-            activation.Director = scene2;
+            activation.Director = sceneDirector;
             activation.CombatDirectors = director.GetComponents<CombatDirector>();
             activation.Monitor = monitor;
 
