@@ -95,10 +95,10 @@ namespace TelAvivStage
         {
             // Only instance fields declared on the runtime type are found. Private fields of base
             // classes are not.
-            var property = target.GetType().GetField(field, System.Reflection.BindingFlags.Instance
+            var fieldInfo = target.GetType().GetField(field, System.Reflection.BindingFlags.Instance
                 | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-            if (property == null) throw new MissingFieldException(target.GetType().FullName, field);
-            property.SetValue(target, value);
+            if (fieldInfo == null) throw new MissingFieldException(target.GetType().FullName, field);
+            fieldInfo.SetValue(target, value);
         }
     }
 }
