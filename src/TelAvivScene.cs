@@ -228,7 +228,7 @@ namespace TelAvivStage
     /// </summary>
     internal sealed class TelAvivSceneMonitor : MonoBehaviour
     {
-        internal BepInEx.Logging.ManualLogSource Log;
+        internal ManualLogSource Log;
         private float remaining = 3;
         private void Update()
         {
