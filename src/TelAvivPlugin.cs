@@ -3,11 +3,9 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using R2API;
 using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Navigation;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -1,14 +1,10 @@
 using System.IO;
 using System.Collections;
-using BepInEx;
 using BepInEx.Logging;
 using RoR2;
 using RoR2.ConVar;
-using RoR2.CharacterAI;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
 
 namespace TelAvivStage;
 

@@ -500,12 +500,6 @@ namespace RoR2.ConVar
     }
 }
 
-namespace RoR2.CharacterAI
-{
-    // The namespace the smoke test imports; the monsters' AI is the real game's.
-    public class BaseAI : MonoBehaviour { }
-}
-
 namespace RoR2.ContentManagement
 {
     public interface IContentPackProvider
